@@ -59,9 +59,7 @@ namespace SharedCode.Data
         public async Task<T?> Get<TKey>(TKey key, System.Threading.CancellationToken cancellationToken = default)
         {
             using var context = this.dbContextFactory.CreateDbContext();
-            var result = await context.Set<T>().FindAsync(new object[] { key }, cancellationToken).ConfigureAwait(false);
-
-            return result;
+            return await context.Set<T>().FindAsync(new object[] { key }, cancellationToken).ConfigureAwait(false);
         }
 
         public async IAsyncEnumerable<T> Get(Expression<Func<T, bool>>? expression = default)
